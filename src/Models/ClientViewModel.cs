@@ -1,0 +1,40 @@
+using System;
+
+namespace IdentityServer.Client.Models
+{
+    public class ClientSecretModel
+    {
+        public int Id { get; set; }
+        public string? Description { get; set; }
+        public string? Value { get; set; }
+        public DateTime? Expiration { get; set; }
+        public string? Type { get; set; }
+        public DateTime Created { get; set; }
+        /// <summary>
+        /// Defaults to 0 when the server omits it.
+        /// </summary>
+        public int Hash { get; set; } = 0;
+    }
+
+    public class SaveClientSecretModel
+    {
+        public string? Description { get; set; }
+        public string? Value { get; set; }
+        public DateTime? Expiration { get; set; }
+        public string? Type { get; set; }
+        public string? ClientId { get; set; }
+        /// <summary>
+        /// Nullable, yet it starts at 0, not null, so a 0 is serialised unless cleared explicitly.
+        /// </summary>
+        public int? Hash { get; set; } = 0;
+    }
+
+
+    /// <summary>
+    /// Adds no members. It is the result type of GetClient, AddClient and EditClient.
+    /// </summary>
+    public class ResponseClientViewModel : EditClientViewModel
+    {
+    }
+
+}
