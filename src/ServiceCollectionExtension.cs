@@ -1,6 +1,7 @@
 using IdentityServer.Client;
 using IdentityServer.Client.Configs;
 using IdentityServer.Client.Infrastructures;
+using IdentityServer.Client.Services;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -43,6 +44,7 @@ namespace IdentityServer.Client
             // Plain AddScoped, not TryAdd, so calling this method twice adds a second
             // registration. The last one wins on resolve.
             services.AddScoped<IIdentityServerClient, IdentityServerClient>();
+            InitServices(services);
             return services;
         }
 
@@ -73,7 +75,20 @@ namespace IdentityServer.Client
                 .ConfigurePrimaryHttpMessageHandler<IS4AdminHttpClientHandler>();
 
             services.AddScoped<IIdentityServerClient, IdentityServerClient>();
+            InitServices(services);
             return services;
+        }
+
+        /// <summary>
+        /// Hands the HTTP client factory to the static Account, Identity, Role and User calls.
+        /// </summary>
+        private static void InitServices(IServiceCollection services)
+        {
+            var clientFactory = services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
+            Account.InitServiceProvider(clientFactory);
+            Identity.InitServiceProvider(clientFactory);
+            Role.InitServiceProvider(clientFactory);
+            User.InitServiceProvider(clientFactory);
         }
     }
 }

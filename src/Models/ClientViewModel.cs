@@ -30,6 +30,23 @@ namespace IdentityServer.Client.Models
     }
 
 
+    public class ClientViewModel
+    {
+        public string? ClientId { get; set; }
+        public string? ClientName { get; set; }
+        public List<ClientSecret> ClientSecrets { get; set; } = new List<ClientSecret>();
+        public List<string> AllowedGrantTypes { get; set; } = new List<string>();
+        public List<string> AllowedScopes { get; set; } = new List<string>();
+    }
+
+    /// <summary>
+    /// A stored client, with the Id the server gave it.
+    /// </summary>
+    public class EditClientViewModel : ClientViewModel
+    {
+        public int Id { get; set; }
+    }
+
     /// <summary>
     /// Adds no members. It is the result type of GetClient, AddClient and EditClient.
     /// </summary>

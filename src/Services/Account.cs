@@ -9,8 +9,8 @@ using System.Text;
 
 namespace IdentityServer.Client.Services;
 /// <summary>
-/// Static entry points for account calls. InitServiceProvider must run first; otherwise
-/// _httpClientFactory is null and every call fails.
+/// Static entry points for account calls. InitServiceProvider, which AddIdentityServerClient calls,
+/// must run first; otherwise _httpClientFactory is null and every call fails.
 /// </summary>
 public class Account
 {

@@ -1,0 +1,8 @@
+namespace IdentityServer.Client.Models.RequestModels
+{
+    public class LoginRequestModel
+    {
+        public string? Username { get; set; }
+        public string? Password { get; set; }
+    }
+}
