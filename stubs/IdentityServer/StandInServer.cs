@@ -57,9 +57,12 @@ public static class StandInServer
         StoredClient? FindClient(string clientId) => clients.FirstOrDefault(c => c.Client.ClientId == clientId);
         IResult WithUser(string id, Func<StoredUser, IResult> answer) => Find(id) is { } user ? answer(user) : Results.NotFound();
         IResult WithClient(string clientId, Func<StoredClient, IResult> answer) => FindClient(clientId) is { } client ? answer(client) : Results.NotFound();
+        bool NameTaken(string? userName) => users.Any(u => u.Account.UserName == userName);
+        ClientSecretModel NewSecret(string? description, string? value, DateTime? expiration, string? type) =>
+            new() { Id = ++lastId, Description = description, Value = value, Expiration = expiration, Type = type, Created = DateTime.UtcNow };
         StoredUser? Register(string? userName, string? email, string? password, string? phoneNumber)
         {
-            if (users.Any(u => u.Account.UserName == userName)) return null;
+            if (NameTaken(userName)) return null;
             var user = new StoredUser { Account = new UserViewModel { Id = Guid.NewGuid().ToString(), UserName = userName, Email = email, PhoneNumber = phoneNumber }, Password = password };
             users.Add(user);
             return user;
@@ -116,7 +119,7 @@ public static class StandInServer
             model.Password = null;
             return Results.Ok(model);
         });
-        app.MapGet("/sign-up/check-username/{username}", (string username) => users.Any(u => u.Account.UserName == username));
+        app.MapGet("/sign-up/check-username/{username}", (string username) => NameTaken(username));
         app.MapGet("/admin/users/{id}", (string id) => WithUser(id, user => Results.Ok(user.Account)));
         app.MapPut("/admin/users/{id}", (string id, UserViewModel model) => WithUser(id, user =>
         {
@@ -175,7 +178,7 @@ public static class StandInServer
             clients.Add(new StoredClient
             {
                 Client = model,
-                Secrets = model.ClientSecrets.Select(s => new ClientSecretModel { Id = ++lastId, Description = s.Description, Value = s.Value, Expiration = s.Expiration, Type = s.Type, Created = DateTime.UtcNow }).ToList()
+                Secrets = model.ClientSecrets.Select(s => NewSecret(s.Description, s.Value, s.Expiration, s.Type)).ToList()
             });
             return Results.Ok(model);
         });
@@ -194,7 +197,7 @@ public static class StandInServer
         app.MapGet("/clients/{clientId}/secrets", (string clientId) => WithClient(clientId, client => Results.Ok(client.Secrets)));
         app.MapPost("/clients/{clientId}/secrets", (string clientId, SaveClientSecretModel secret) => WithClient(clientId, client =>
         {
-            client.Secrets.Add(new ClientSecretModel { Id = ++lastId, Description = secret.Description, Value = secret.Value, Expiration = secret.Expiration, Type = secret.Type, Created = DateTime.UtcNow });
+            client.Secrets.Add(NewSecret(secret.Description, secret.Value, secret.Expiration, secret.Type));
             return Results.Ok(client.Secrets);
         }));
         app.MapGet("/clients/{clientId}/claims", (string clientId) => WithClient(clientId, client => Results.Ok(client.Claims)));
@@ -235,7 +238,7 @@ public static class StandInServer
         {
             var user = Register(model.UserName, model.Email, model.Password, model.Mobile);
             if (user == null)
-                return Data(new AccountRegisterResponseModel { IdentityResult = Failed("DuplicateUserName", $"Username '{model.UserName}' is already taken.") });
+                return Data(new AccountRegisterResponseModel { IdentityResult = DuplicateUserName(model.UserName) });
             user.Profile = new UserResponseModel { FirstName = model.FirstName, LastName = model.LastName, Organization = model.Organization, Mobile = model.Mobile };
             user.Roles.AddRange(Split(roles));
             return Data(new AccountRegisterResponseModel { IdentityResult = Succeeded(), UserID = user.Account.Id! });
@@ -289,8 +292,8 @@ public static class StandInServer
         }));
         app.MapPut("/account/UpdateUserName", (UpdateUserNameRequestModel model) => ForUser(model.UserId, user =>
         {
-            if (users.Any(u => u != user && u.Account.UserName == model.UserName))
-                return Data(Failed("DuplicateUserName", $"Username '{model.UserName}' is already taken."));
+            if (model.UserName != user.Account.UserName && NameTaken(model.UserName))
+                return Data(DuplicateUserName(model.UserName));
             user.Account.UserName = model.UserName;
             return Data(Succeeded());
         }));
@@ -315,6 +318,8 @@ public static class StandInServer
 
     private static IdentityResult Failed(string code, string description) =>
         new() { Succeeded = false, Errors = new[] { new IdentityError { Code = code, Description = description } } };
+
+    private static IdentityResult DuplicateUserName(string? userName) => Failed("DuplicateUserName", $"Username '{userName}' is already taken.");
 
     private static IResult Data<T>(T data) => Results.Ok(new ApiResponse<T>(data));
 

@@ -70,7 +70,8 @@ public class StaticCallsTests
     public async Task J12_own_account()
     {
         var (name, id) = await Register();
-        Assert.Equal((name, "Sara"), ((await User.GetUser(id)).UserName, (await User.GetUser(id)).FirstName));
+        var registered = await User.GetUser(id);
+        Assert.Equal((name, "Sara"), (registered.UserName, registered.FirstName));
 
         Assert.True((await User.UpdateUser(new UpdateUserRequestModel { UserId = id, FirstName = "Sarah", City = "Tabriz" })).Succeeded);
         Assert.True((await User.UpdateEmail(new UpdateEmailRequestModel { UserId = id, Email = $"{name}@example.org" })).Succeeded);
