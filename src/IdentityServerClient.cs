@@ -58,14 +58,14 @@ internal class IdentityServerClient : IIdentityServerClient
     }
 
     /// <summary>
-    /// Returns an empty list for 204 or 404. Any other status, including other errors, goes on to
-    /// be parsed as a JSON array, so a non-array body throws from JArray.Parse instead of raising
-    /// an HttpRequestException.
+    /// Returns an empty list for 204 or 404. Any other error status throws HttpRequestException.
+    /// Otherwise the body must be a JSON array, or JArray.Parse throws.
     /// </summary>
-    private Task<List<T>> HandleListResponse<T>(HttpResponseMessage response) where T : class
+    private async Task<List<T>> HandleListResponse<T>(HttpResponseMessage response) where T : class
     {
-        if (IsNoContentOrNotFound(response)) return Task.FromResult(new List<T>());
-        return ReadAsListAsync<T>(response);
+        await HandleResponse(response);
+        if (IsNoContentOrNotFound(response)) return new List<T>();
+        return await ReadAsListAsync<T>(response);
     }
 
     /// <summary>
@@ -194,14 +194,15 @@ internal class IdentityServerClient : IIdentityServerClient
     }
 
     /// <summary>
-    /// The response body is parsed as a JSON object whatever the status code is, so a body that is
-    /// not a JSON object throws from JObject.Parse.
+    /// An error status other than 404 throws HttpRequestException. Otherwise the response body is
+    /// parsed as a JSON object, so a body that is not a JSON object throws from JObject.Parse.
     /// </summary>
     public async Task<RegisterUserViewModel?> CreateUser(RegisterUserViewModel model)
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, clientConfig.ApiEndpoint + "/sign-up");
         request.Content = new StringContent(JObject.FromObject(model).ToString(), Encoding.UTF8, "application/json");
         using var response = await HttpClient.SendAsync(request);
+        await HandleResponse(response);
         using var content = response.Content;
         var json = await content.ReadAsStringAsync();
         var result = JObject.Parse(json).ToObject<RegisterUserViewModel>();
@@ -463,14 +464,13 @@ internal class IdentityServerClient : IIdentityServerClient
     }
 
     /// <summary>
-    /// Uses the generic handler, so a 204 or 404 completes quietly. A success response with a body
-    /// must still parse as a JSON object.
+    /// Any success or a 404 completes quietly; the body is not read.
     /// </summary>
     public async Task DeleteSamlIdentityProviderAsync(string id, CancellationToken cancellationToken = default)
     {
         using var request = new HttpRequestMessage(HttpMethod.Delete, $"{clientConfig.ApiEndpoint}/saml/provider/{WebUtility.UrlEncode(id)}");
         using var response = await HttpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
-        await HandleResponse<SamlIdentityProviderViewModel>(response);
+        await HandleResponse(response);
     }
     #endregion
 }

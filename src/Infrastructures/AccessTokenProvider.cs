@@ -61,9 +61,10 @@ namespace IdentityServer.Client.Infrastructures
             }
             catch (Exception ex)
             {
-                // Exceptions are only logged here. A null response then becomes
-                // UnauthorizedAccessException below.
+                // Exceptions are only logged here. The earlier response is dropped, and the null
+                // response then becomes UnauthorizedAccessException below.
                 logger.LogError(ex, "GetAccessToken failed");
+                TokenResponse = null;
             }
 
             if (TokenResponse == null)

@@ -26,8 +26,7 @@ public class Account
     }
 
     /// <summary>
-    /// Posts the model as JSON and passes roles in the query string. The roles value is sent to the
-    /// server as given.
+    /// Posts the model as JSON and passes roles, escaped, in the query string.
     /// </summary>
     public static async Task<AccountRegisterResponseModel> RegisterAsync(RegisterViewModel model, string roles)
     {
@@ -41,7 +40,7 @@ public class Account
                 UriBuilder builder = new(SettingsIdentityClient.IdentityServerFeUrl!)
                 {
                     Path = "account/register",
-                    Query = $"roles={roles}",
+                    Query = $"roles={Uri.EscapeDataString(roles ?? string.Empty)}",
                 };
 
                 var content = new StringContent(JsonConvert.SerializeObject(model), Encoding.UTF8, "application/json");
@@ -111,7 +110,7 @@ public class Account
                 UriBuilder builder = new(SettingsIdentityClient.IdentityServerFeUrl!)
                 {
                     Path = "account/RefreshToken",
-                    Query = $"refreshToken={refreshToken}",
+                    Query = $"refreshToken={Uri.EscapeDataString(refreshToken)}",
                 };
 
                 var response = await client.GetAsync(builder.Uri);
@@ -133,8 +132,7 @@ public class Account
     }
 
     /// <summary>
-    /// This is the only method here that escapes its query values. A null email or organization is
-    /// sent as an empty value.
+    /// A null email or organization is sent as an empty value.
     /// </summary>
     public static async Task<string> CheckEmailAsync(string email, string organization)
     {
@@ -212,7 +210,7 @@ public class Account
                 UriBuilder builder = new(SettingsIdentityClient.IdentityServerFeUrl!)
                 {
                     Path = "account/Logout",
-                    Query = $"token={token}",
+                    Query = $"token={Uri.EscapeDataString(token)}",
                 };
 
                 var response = await client.GetAsync(builder.Uri);

@@ -75,7 +75,7 @@ public class Identity
                 UriBuilder builder = new(SettingsIdentityClient.IdentityServerFeUrl!)
                 {
                     Path = "account/RefreshToken",
-                    Query = $"refreshToken={refreshToken}",
+                    Query = $"refreshToken={Uri.EscapeDataString(refreshToken)}",
                 };
 
                 var response = await client.GetAsync(builder.Uri);

@@ -30,7 +30,7 @@ public class Role
                 UriBuilder builder = new(SettingsIdentityClient.IdentityServerFeUrl!)
                 {
                     Path = "account/GetRoles",
-                    Query = $"userId={userId}"
+                    Query = $"userId={Uri.EscapeDataString(userId)}"
                 };
                 var response = await client.GetAsync(builder.Uri);
                 if (response.IsSuccessStatusCode)
@@ -51,8 +51,8 @@ public class Role
     }
 
     /// <summary>
-    /// POST with no body. userId and roles go only in the query and are inserted as given, so the
-    /// roles format is whatever the server expects.
+    /// POST with no body. userId and roles go only in the query, escaped, and the roles format is
+    /// whatever the server expects.
     /// </summary>
     public static async Task<bool> AddUserRoles(string userId, string roles)
     {
@@ -63,7 +63,7 @@ public class Role
                 UriBuilder builder = new(SettingsIdentityClient.IdentityServerFeUrl!)
                 {
                     Path = "account/AddUserRoles",
-                    Query = $"userId={userId}&roles={roles}"
+                    Query = $"userId={Uri.EscapeDataString(userId)}&roles={Uri.EscapeDataString(roles ?? string.Empty)}"
                 };
                 // A null content sends the POST without a request body.
                 var response = await client.PostAsync(builder.Uri, null);
@@ -96,7 +96,7 @@ public class Role
                 UriBuilder builder = new(SettingsIdentityClient.IdentityServerFeUrl!)
                 {
                     Path = "account/DeleteUserRoles",
-                    Query = $"userId={userId}&roles={roles}"
+                    Query = $"userId={Uri.EscapeDataString(userId)}&roles={Uri.EscapeDataString(roles ?? string.Empty)}"
                 };
                 var response = await client.DeleteAsync(builder.Uri);
                 if (response.IsSuccessStatusCode)

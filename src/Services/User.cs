@@ -32,7 +32,7 @@ public class User
                 UriBuilder builder = new(SettingsIdentityClient.IdentityServerFeUrl!)
                 {
                     Path = "account/GetUser",
-                    Query = $"userId={userId}"
+                    Query = $"userId={Uri.EscapeDataString(userId)}"
                 };
                 var response = await client.GetAsync(builder.Uri);
                 if (response.IsSuccessStatusCode)
@@ -199,7 +199,7 @@ public class User
                 UriBuilder builder = new(SettingsIdentityClient.IdentityServerFeUrl!)
                 {
                     Path = "account/Delete",
-                    Query = $"userId={userId}"
+                    Query = $"userId={Uri.EscapeDataString(userId)}"
                 };
 
                 var response = await client.DeleteAsync(builder.Uri);

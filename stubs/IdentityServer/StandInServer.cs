@@ -228,7 +228,7 @@ public static class StandInServer
             providers[id] = model;
             return Results.NoContent();
         });
-        app.MapDelete("/saml/provider/{id}", (Guid id) => providers.Remove(id) ? Results.NoContent() : Results.NotFound());
+        app.MapDelete("/saml/provider/{id}", (Guid id) => providers.Remove(id) ? Results.Ok() : Results.NotFound());
         #endregion
 
         #region account (answered in the ApiResponse envelope)
@@ -310,7 +310,8 @@ public static class StandInServer
         return app;
     }
 
-    private static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+    // Tokens are base64, so they can hold plus, slash and equals signs.
+    private static string NewToken() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
 
     private static string[] Split(string? roles) => (roles ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 

@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Text;
+using System.Text.Json.Nodes;
 using IdentityServer.Client.Models;
 using IdentityServer.Client.Models.RequestModels;
 using IdentityServer.Client.Services;
@@ -56,12 +58,25 @@ public class AdminClientTests
     }
 
     [Fact]
+    public async Task J2_expired_token_is_not_reused_when_the_token_request_fails()
+    {
+        var services = new ServiceCollection();
+        services.ConfigureHttpClientDefaults(client => client.AddHttpMessageHandler(() => new ShortLivedTokenThenFailure()));
+        var client = fixture.AdminClient(services);
+
+        await client.CheckUsername("first");
+
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => client.CheckUsername("second"));
+    }
+
+    [Fact]
     public async Task J3_user_management()
     {
         var client = fixture.AdminClient();
         var name = StandInFixture.NewName();
         var created = await client.CreateUser(new RegisterUserViewModel { UserName = name, Email = $"{name}@example.com", Password = "Pass#1" });
         var id = created.Id!;
+        await Assert.ThrowsAsync<HttpRequestException>(() => client.CreateUser(new RegisterUserViewModel { UserName = name, Password = "Pass#1" }));
 
         var newName = name + "-renamed";
         await client.ChangeUsernameAndEmail(id, newName, $"{newName}@example.com", false);
@@ -181,6 +196,28 @@ public class AdminClientTests
         await client.AddClient(new ClientViewModel { ClientId = clientId });
         var conflict = await Assert.ThrowsAsync<HttpRequestException>(() => client.AddClient(new ClientViewModel { ClientId = clientId }));
         Assert.StartsWith("Conflict: ", conflict.Message);
+    }
+
+    /// <summary>
+    /// Gives the first token an ExpiresIn of 600 s, so it is expired at once, and times every later
+    /// token request out.
+    /// </summary>
+    private sealed class ShortLivedTokenThenFailure : DelegatingHandler
+    {
+        private int tokenRequests;
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            if (request.RequestUri!.AbsolutePath != "/connect/token")
+                return await base.SendAsync(request, cancellationToken);
+            if (++tokenRequests > 1)
+                throw new TaskCanceledException("The request timed out.", new TimeoutException());
+            var response = await base.SendAsync(request, cancellationToken);
+            var token = JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
+            token["expires_in"] = 600;
+            response.Content = new StringContent(token.ToJsonString(), Encoding.UTF8, "application/json");
+            return response;
+        }
     }
 
     private sealed class PathRecorder(ConcurrentQueue<string> paths) : DelegatingHandler

@@ -32,7 +32,10 @@ public class StaticCallsTests
         var (name, id) = await Register();
         Assert.Equal(id, await Account.CheckEmailAsync($"{name}@example.com", "North"));
 
+        // The server's tokens are base64; one with a plus in it must reach the server unchanged.
         var tokens = await Account.LoginAsync(new LoginRequestModel { Username = name, Password = "Pass#1" });
+        while (!tokens.RefreshToken!.Contains('+'))
+            tokens = await Account.LoginAsync(new LoginRequestModel { Username = name, Password = "Pass#1" });
         Assert.True(tokens.ExpiresIn > DateTime.UtcNow);
         var renewed = await Account.RefreshTokenAsync(tokens.RefreshToken!);
         Assert.NotEqual(tokens.AccessToken, renewed.AccessToken);
@@ -41,6 +44,8 @@ public class StaticCallsTests
         await Account.LoginAsync(new LoginRequestModel { Username = name, Password = "Pass#2" });
         await Account.ResetPasswordAsync(new ResetPasswordRequestModel { UserId = id, Password = "Pass#3" });
         var latest = await Account.LoginAsync(new LoginRequestModel { Username = name, Password = "Pass#3" });
+        while (!latest.AccessToken!.Contains('+'))
+            latest = await Account.LoginAsync(new LoginRequestModel { Username = name, Password = "Pass#3" });
 
         Assert.True(await Account.LogOutAsync(latest.AccessToken!));
         Assert.False(await Account.LogOutAsync(latest.AccessToken!));
@@ -51,6 +56,8 @@ public class StaticCallsTests
     {
         var (name, _) = await Register();
         var tokens = await Identity.GetPWDAccessTokenAsync(name, "Pass#1");
+        while (!tokens.RefreshToken!.Contains('+'))
+            tokens = await Identity.GetPWDAccessTokenAsync(name, "Pass#1");
         var renewed = await Identity.ReNewTokenAsync(tokens.RefreshToken!);
         Assert.NotNull(renewed.AccessToken);
         Assert.NotEqual(tokens.RefreshToken, renewed.RefreshToken);
