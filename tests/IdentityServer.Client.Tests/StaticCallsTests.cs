@@ -1,4 +1,5 @@
 using IdentityServer.Client.Models.RequestModels;
+using IdentityServer.Client.Models.ResponseModels;
 using IdentityServer.Client.Services;
 using Xunit;
 
@@ -33,9 +34,9 @@ public class StaticCallsTests
         Assert.Equal(id, await Account.CheckEmailAsync($"{name}@example.com", "North"));
 
         // The server's tokens are base64; one with a plus in it must reach the server unchanged.
-        var tokens = await Account.LoginAsync(new LoginRequestModel { Username = name, Password = "Pass#1" });
-        while (!tokens.RefreshToken!.Contains('+'))
-            tokens = await Account.LoginAsync(new LoginRequestModel { Username = name, Password = "Pass#1" });
+        TokenResponseModel tokens;
+        do tokens = await Account.LoginAsync(new LoginRequestModel { Username = name, Password = "Pass#1" });
+        while (!tokens.RefreshToken!.Contains('+'));
         Assert.True(tokens.ExpiresIn > DateTime.UtcNow);
         var renewed = await Account.RefreshTokenAsync(tokens.RefreshToken!);
         Assert.NotEqual(tokens.AccessToken, renewed.AccessToken);
@@ -43,9 +44,9 @@ public class StaticCallsTests
         await Account.ResetPasswordAsync(new ResetPasswordRequestModel { Email = $"{name}@example.com", Password = "Pass#2" });
         await Account.LoginAsync(new LoginRequestModel { Username = name, Password = "Pass#2" });
         await Account.ResetPasswordAsync(new ResetPasswordRequestModel { UserId = id, Password = "Pass#3" });
-        var latest = await Account.LoginAsync(new LoginRequestModel { Username = name, Password = "Pass#3" });
-        while (!latest.AccessToken!.Contains('+'))
-            latest = await Account.LoginAsync(new LoginRequestModel { Username = name, Password = "Pass#3" });
+        TokenResponseModel latest;
+        do latest = await Account.LoginAsync(new LoginRequestModel { Username = name, Password = "Pass#3" });
+        while (!latest.AccessToken!.Contains('+'));
 
         Assert.True(await Account.LogOutAsync(latest.AccessToken!));
         Assert.False(await Account.LogOutAsync(latest.AccessToken!));
@@ -55,9 +56,9 @@ public class StaticCallsTests
     public async Task J10_password_token()
     {
         var (name, _) = await Register();
-        var tokens = await Identity.GetPWDAccessTokenAsync(name, "Pass#1");
-        while (!tokens.RefreshToken!.Contains('+'))
-            tokens = await Identity.GetPWDAccessTokenAsync(name, "Pass#1");
+        TokenResponseModel tokens;
+        do tokens = await Identity.GetPWDAccessTokenAsync(name, "Pass#1");
+        while (!tokens.RefreshToken!.Contains('+'));
         var renewed = await Identity.ReNewTokenAsync(tokens.RefreshToken!);
         Assert.NotNull(renewed.AccessToken);
         Assert.NotEqual(tokens.RefreshToken, renewed.RefreshToken);
