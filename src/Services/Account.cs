@@ -49,12 +49,12 @@ public class Account
                 // status name, for example "Error: NotFound".
                 if (response.IsSuccessStatusCode)
                 {
-                    var strResponse = JsonConvert.DeserializeObject<ApiResponse<AccountRegisterResponseModel>>(await response.Content.ReadAsStringAsync());
+                    var apiResponse = JsonConvert.DeserializeObject<ApiResponse<AccountRegisterResponseModel>>(await response.Content.ReadAsStringAsync());
                     // Success is true whenever the envelope has no Errors, so Data can still be
                     // null here.
-                    if (strResponse.Success)
-                        return strResponse.Data;
-                    throw new Exception(strResponse.Message!);
+                    if (apiResponse.Success)
+                        return apiResponse.Data;
+                    throw new Exception(apiResponse.Message!);
                 }
                 else
                     throw new Exception($"Error: {response.StatusCode}");
@@ -83,10 +83,10 @@ public class Account
                 var response = await client.PostAsync(builder.Uri, content);
                 if (response.IsSuccessStatusCode)
                 {
-                    var strResponse = JsonConvert.DeserializeObject<ApiResponse<TokenResponseModel>>(await response.Content.ReadAsStringAsync());
-                    if (strResponse.Success)
-                        return strResponse.Data;
-                    throw new Exception(strResponse.Message!);
+                    var apiResponse = JsonConvert.DeserializeObject<ApiResponse<TokenResponseModel>>(await response.Content.ReadAsStringAsync());
+                    if (apiResponse.Success)
+                        return apiResponse.Data;
+                    throw new Exception(apiResponse.Message!);
                 }
                 else
                     throw new Exception($"Error: {response.StatusCode}");
@@ -116,10 +116,10 @@ public class Account
                 var response = await client.GetAsync(builder.Uri);
                 if (response.IsSuccessStatusCode)
                 {
-                    var strResponse = JsonConvert.DeserializeObject<ApiResponse<TokenResponseModel>>(await response.Content.ReadAsStringAsync());
-                    if (strResponse.Success)
-                        return strResponse.Data;
-                    throw new Exception(strResponse.Message!);
+                    var apiResponse = JsonConvert.DeserializeObject<ApiResponse<TokenResponseModel>>(await response.Content.ReadAsStringAsync());
+                    if (apiResponse.Success)
+                        return apiResponse.Data;
+                    throw new Exception(apiResponse.Message!);
                 }
                 else
                     throw new Exception($"Error: {response.StatusCode}");
@@ -149,10 +149,10 @@ public class Account
                 var response = await client.GetAsync(builder.Uri);
                 if (response.IsSuccessStatusCode)
                 {
-                    var strResponse = JsonConvert.DeserializeObject<ApiResponse<string>>(await response.Content.ReadAsStringAsync());
-                    if (strResponse.Success)
-                        return strResponse.Data;
-                    throw new Exception(strResponse.Message!);
+                    var apiResponse = JsonConvert.DeserializeObject<ApiResponse<string>>(await response.Content.ReadAsStringAsync());
+                    if (apiResponse.Success)
+                        return apiResponse.Data;
+                    throw new Exception(apiResponse.Message!);
                 }
                 else
                     throw new Exception($"Error: {response.StatusCode}");
@@ -183,10 +183,10 @@ public class Account
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var strResponse = JsonConvert.DeserializeObject<ApiResponse<ResetPasswordResponseModel>>(await response.Content.ReadAsStringAsync());
-                    if (strResponse.Success)
-                        return strResponse.Data;
-                    throw new Exception(strResponse.Message!);
+                    var apiResponse = JsonConvert.DeserializeObject<ApiResponse<ResetPasswordResponseModel>>(await response.Content.ReadAsStringAsync());
+                    if (apiResponse.Success)
+                        return apiResponse.Data;
+                    throw new Exception(apiResponse.Message!);
                 }
                 else
                     throw new Exception($"Error: {response.StatusCode}");
@@ -216,10 +216,10 @@ public class Account
                 var response = await client.GetAsync(builder.Uri);
                 if (response.IsSuccessStatusCode)
                 {
-                    var strResponse = JsonConvert.DeserializeObject<ApiResponse<bool>>(await response.Content.ReadAsStringAsync());
-                    if (strResponse.Success)
-                        return strResponse.Data;
-                    throw new Exception(strResponse.Message!);
+                    var apiResponse = JsonConvert.DeserializeObject<ApiResponse<bool>>(await response.Content.ReadAsStringAsync());
+                    if (apiResponse.Success)
+                        return apiResponse.Data;
+                    throw new Exception(apiResponse.Message!);
                 }
                 else
                     throw new Exception($"Error: {response.StatusCode}");

@@ -47,10 +47,10 @@ public class Identity
                 var response = await client.PostAsync(builder.Uri, content);
                 if (response.IsSuccessStatusCode)
                 {
-                    var strResponse = JsonConvert.DeserializeObject<ApiResponse<TokenResponseModel>>(await response.Content.ReadAsStringAsync());
-                    if (strResponse.Success)
-                        return strResponse.Data;
-                    throw new Exception(strResponse.Message!);
+                    var apiResponse = JsonConvert.DeserializeObject<ApiResponse<TokenResponseModel>>(await response.Content.ReadAsStringAsync());
+                    if (apiResponse.Success)
+                        return apiResponse.Data;
+                    throw new Exception(apiResponse.Message!);
                 }
                 else
                     throw new Exception($"Error: {response.StatusCode}");
@@ -81,10 +81,10 @@ public class Identity
                 var response = await client.GetAsync(builder.Uri);
                 if (response.IsSuccessStatusCode)
                 {
-                    var strResponse = JsonConvert.DeserializeObject<ApiResponse<TokenResponseModel>>(await response.Content.ReadAsStringAsync());
-                    if (strResponse.Success)
-                        return strResponse.Data;
-                    throw new Exception(strResponse.Message!);
+                    var apiResponse = JsonConvert.DeserializeObject<ApiResponse<TokenResponseModel>>(await response.Content.ReadAsStringAsync());
+                    if (apiResponse.Success)
+                        return apiResponse.Data;
+                    throw new Exception(apiResponse.Message!);
                 }
                 else
                     throw new Exception($"Error: {response.StatusCode}");

@@ -35,10 +35,10 @@ public class Role
                 var response = await client.GetAsync(builder.Uri);
                 if (response.IsSuccessStatusCode)
                 {
-                    var strResponse = JsonConvert.DeserializeObject<ApiResponse<IEnumerable<string>>>(await response.Content.ReadAsStringAsync());
-                    if (strResponse.Success)
-                        return strResponse.Data;
-                    throw new Exception(strResponse.Message!);
+                    var apiResponse = JsonConvert.DeserializeObject<ApiResponse<IEnumerable<string>>>(await response.Content.ReadAsStringAsync());
+                    if (apiResponse.Success)
+                        return apiResponse.Data;
+                    throw new Exception(apiResponse.Message!);
                 }
                 else
                     throw new Exception($"Error: {response.StatusCode}");
@@ -69,10 +69,10 @@ public class Role
                 var response = await client.PostAsync(builder.Uri, null);
                 if (response.IsSuccessStatusCode)
                 {
-                    var strResponse = JsonConvert.DeserializeObject<ApiResponse<bool>>(await response.Content.ReadAsStringAsync());
-                    if (strResponse.Success)
-                        return strResponse.Data;
-                    throw new Exception(strResponse.Message!);
+                    var apiResponse = JsonConvert.DeserializeObject<ApiResponse<bool>>(await response.Content.ReadAsStringAsync());
+                    if (apiResponse.Success)
+                        return apiResponse.Data;
+                    throw new Exception(apiResponse.Message!);
                 }
                 else
                     throw new Exception($"Error: {response.StatusCode}");
@@ -101,10 +101,10 @@ public class Role
                 var response = await client.DeleteAsync(builder.Uri);
                 if (response.IsSuccessStatusCode)
                 {
-                    var strResponse = JsonConvert.DeserializeObject<ApiResponse<bool>>(await response.Content.ReadAsStringAsync());
-                    if (strResponse.Success)
-                        return strResponse.Data;
-                    throw new Exception(strResponse.Message!);
+                    var apiResponse = JsonConvert.DeserializeObject<ApiResponse<bool>>(await response.Content.ReadAsStringAsync());
+                    if (apiResponse.Success)
+                        return apiResponse.Data;
+                    throw new Exception(apiResponse.Message!);
                 }
                 else
                     throw new Exception($"Error: {response.StatusCode}");

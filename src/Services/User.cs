@@ -37,10 +37,10 @@ public class User
                 var response = await client.GetAsync(builder.Uri);
                 if (response.IsSuccessStatusCode)
                 {
-                    var strResponse = JsonConvert.DeserializeObject<ApiResponse<UserResponseModel>>(await response.Content.ReadAsStringAsync());
-                    if (strResponse.Success)
-                        return strResponse.Data;
-                    throw new Exception(strResponse.Message!);
+                    var apiResponse = JsonConvert.DeserializeObject<ApiResponse<UserResponseModel>>(await response.Content.ReadAsStringAsync());
+                    if (apiResponse.Success)
+                        return apiResponse.Data;
+                    throw new Exception(apiResponse.Message!);
                 }
                 else
                     throw new Exception($"Error: {response.StatusCode}");
@@ -72,10 +72,10 @@ public class User
                 var response = await client.PutAsync(builder.Uri, content);
                 if (response.IsSuccessStatusCode)
                 {
-                    var strResponse = JsonConvert.DeserializeObject<ApiResponse<IdentityResult>>(await response.Content.ReadAsStringAsync());
-                    if (strResponse.Success)
-                        return strResponse.Data;
-                    throw new Exception(strResponse.Message!);
+                    var apiResponse = JsonConvert.DeserializeObject<ApiResponse<IdentityResult>>(await response.Content.ReadAsStringAsync());
+                    if (apiResponse.Success)
+                        return apiResponse.Data;
+                    throw new Exception(apiResponse.Message!);
                 }
                 else
                     throw new Exception($"Error: {response.StatusCode}");
@@ -105,10 +105,10 @@ public class User
                 var response = await client.PutAsync(builder.Uri, content);
                 if (response.IsSuccessStatusCode)
                 {
-                    var strResponse = JsonConvert.DeserializeObject<ApiResponse<IdentityResult>>(await response.Content.ReadAsStringAsync());
-                    if (strResponse.Success)
-                        return strResponse.Data;
-                    throw new Exception(strResponse.Message!);
+                    var apiResponse = JsonConvert.DeserializeObject<ApiResponse<IdentityResult>>(await response.Content.ReadAsStringAsync());
+                    if (apiResponse.Success)
+                        return apiResponse.Data;
+                    throw new Exception(apiResponse.Message!);
                 }
                 else
                     throw new Exception($"Error: {response.StatusCode}");
@@ -138,10 +138,10 @@ public class User
                 var response = await client.PutAsync(builder.Uri, content);
                 if (response.IsSuccessStatusCode)
                 {
-                    var strResponse = JsonConvert.DeserializeObject<ApiResponse<IdentityResult>>(await response.Content.ReadAsStringAsync());
-                    if (strResponse.Success)
-                        return strResponse.Data;
-                    throw new Exception(strResponse.Message!);
+                    var apiResponse = JsonConvert.DeserializeObject<ApiResponse<IdentityResult>>(await response.Content.ReadAsStringAsync());
+                    if (apiResponse.Success)
+                        return apiResponse.Data;
+                    throw new Exception(apiResponse.Message!);
                 }
                 else
                     throw new Exception($"Error: {response.StatusCode}");
@@ -171,10 +171,10 @@ public class User
                 var response = await client.PutAsync(builder.Uri, content);
                 if (response.IsSuccessStatusCode)
                 {
-                    var strResponse = JsonConvert.DeserializeObject<ApiResponse<IdentityResult>>(await response.Content.ReadAsStringAsync());
-                    if (strResponse.Success)
-                        return strResponse.Data;
-                    throw new Exception(strResponse.Message!);
+                    var apiResponse = JsonConvert.DeserializeObject<ApiResponse<IdentityResult>>(await response.Content.ReadAsStringAsync());
+                    if (apiResponse.Success)
+                        return apiResponse.Data;
+                    throw new Exception(apiResponse.Message!);
                 }
                 else
                     throw new Exception($"Error: {response.StatusCode}");
@@ -205,10 +205,10 @@ public class User
                 var response = await client.DeleteAsync(builder.Uri);
                 if (response.IsSuccessStatusCode)
                 {
-                    var strResponse = JsonConvert.DeserializeObject<ApiResponse<IdentityResult>>(await response.Content.ReadAsStringAsync());
-                    if (strResponse.Success)
-                        return strResponse.Data;
-                    throw new Exception(strResponse.Message!);
+                    var apiResponse = JsonConvert.DeserializeObject<ApiResponse<IdentityResult>>(await response.Content.ReadAsStringAsync());
+                    if (apiResponse.Success)
+                        return apiResponse.Data;
+                    throw new Exception(apiResponse.Message!);
                 }
                 else
                     throw new Exception($"Error: {response.StatusCode}");
