@@ -38,12 +38,12 @@ public class Identity
 
                 // Only Username and Password are set, so any other LoginRequestModel fields are
                 // serialized with their defaults.
-                var _params = new LoginRequestModel()
+                var loginRequest = new LoginRequestModel()
                 {
                     Username = Username,
                     Password = Password
                 };
-                var content = new StringContent(JsonConvert.SerializeObject(_params), Encoding.UTF8, "application/json");
+                var content = new StringContent(JsonConvert.SerializeObject(loginRequest), Encoding.UTF8, "application/json");
                 var response = await client.PostAsync(builder.Uri, content);
                 if (response.IsSuccessStatusCode)
                 {
