@@ -34,7 +34,7 @@ namespace IdentityServer.Client.Infrastructures
         private bool ValidateServerCertificate(
                   HttpRequestMessage httpRequestMessage,
                   X509Certificate2 cert,
-                  X509Chain cetChain,
+                  X509Chain certChain,
                   SslPolicyErrors policyErrors)
         {
             if (policyErrors != SslPolicyErrors.None)
