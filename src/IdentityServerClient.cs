@@ -230,7 +230,7 @@ internal class IdentityServerClient : IIdentityServerClient
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, clientConfig.ApiEndpoint + $"/admin/users/{WebUtility.UrlEncode(username)}");
         using var response = await HttpClient.SendAsync(request);
-        return await HandleResponse<UserViewModel>(response); ;
+        return await HandleResponse<UserViewModel>(response);
     }
 
     public async Task RemoveUserClaim(string userId, string claimName, string claimValue)
