@@ -18,7 +18,7 @@ public class AdminClientTests
     public AdminClientTests(StandInFixture fixture) => this.fixture = fixture;
 
     [Fact]
-    public async Task J1_AddIdentityServerClient_by_arguments()
+    public async Task AddIdentityServerClient_by_arguments()
     {
         var client = fixture.AdminClient();
         var name = StandInFixture.NewName();
@@ -27,7 +27,7 @@ public class AdminClientTests
     }
 
     [Fact]
-    public async Task J1_AddIdentityServerClient_from_configuration()
+    public async Task AddIdentityServerClient_from_configuration()
     {
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
@@ -44,7 +44,7 @@ public class AdminClientTests
     }
 
     [Fact]
-    public async Task J2_token_is_fetched_once_and_reused()
+    public async Task Token_is_fetched_once_and_reused()
     {
         var paths = new ConcurrentQueue<string>();
         var services = new ServiceCollection();
@@ -58,7 +58,7 @@ public class AdminClientTests
     }
 
     [Fact]
-    public async Task J2_expired_token_is_not_reused_when_the_token_request_fails()
+    public async Task Expired_token_is_not_reused_when_the_token_request_fails()
     {
         var services = new ServiceCollection();
         services.ConfigureHttpClientDefaults(client => client.AddHttpMessageHandler(() => new ShortLivedTokenThenFailure()));
@@ -70,7 +70,7 @@ public class AdminClientTests
     }
 
     [Fact]
-    public async Task J3_user_management()
+    public async Task User_management()
     {
         var client = fixture.AdminClient();
         var name = StandInFixture.NewName();
@@ -105,7 +105,7 @@ public class AdminClientTests
     }
 
     [Fact]
-    public async Task J4_client_management()
+    public async Task Client_management()
     {
         var client = fixture.AdminClient();
         var clientId = "client-" + Guid.NewGuid().ToString("N");
@@ -134,7 +134,7 @@ public class AdminClientTests
     }
 
     [Fact]
-    public async Task J5_access_devices()
+    public async Task Access_devices()
     {
         var client = fixture.AdminClient();
         Assert.True(await client.IsUserHasAccessDevices(StandInFixture.DeviceOwnerId));
@@ -148,7 +148,7 @@ public class AdminClientTests
     }
 
     [Fact]
-    public async Task J6_external_logins()
+    public async Task External_logins()
     {
         var client = fixture.AdminClient();
         var login = Assert.Single(await client.GetUserLogins(StandInFixture.DeviceOwnerId));
@@ -160,7 +160,7 @@ public class AdminClientTests
     }
 
     [Fact]
-    public async Task J7_saml_identity_providers()
+    public async Task Saml_identity_providers()
     {
         var client = fixture.AdminClient();
         var created = await client.CreateSamlIdentityProviderAsync(new CreateSamlIdentityProvider

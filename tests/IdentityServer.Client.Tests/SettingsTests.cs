@@ -7,7 +7,7 @@ namespace IdentityServer.Client.Tests;
 public class SettingsTests
 {
     [Fact]
-    public void J8_settings_with_environment_override()
+    public void Settings_with_environment_override()
     {
         var folder = AppContext.BaseDirectory;
         var environmentFile = Path.Combine(folder, "appsettings.Staging.json");

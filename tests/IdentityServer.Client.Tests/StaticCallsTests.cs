@@ -28,7 +28,7 @@ public class StaticCallsTests
     }
 
     [Fact]
-    public async Task J9_account()
+    public async Task Account_calls()
     {
         var (name, id) = await Register();
         Assert.Equal(id, await Account.CheckEmailAsync($"{name}@example.com", "North"));
@@ -53,7 +53,7 @@ public class StaticCallsTests
     }
 
     [Fact]
-    public async Task J10_password_token()
+    public async Task Password_token()
     {
         var (name, _) = await Register();
         TokenResponseModel tokens;
@@ -65,7 +65,7 @@ public class StaticCallsTests
     }
 
     [Fact]
-    public async Task J11_roles()
+    public async Task Role_calls()
     {
         var (_, id) = await Register("reader");
         Assert.Equal(new[] { "reader" }, await Role.GetRoles(id));
@@ -75,7 +75,7 @@ public class StaticCallsTests
     }
 
     [Fact]
-    public async Task J12_own_account()
+    public async Task Own_account()
     {
         var (name, id) = await Register();
         var registered = await User.GetUser(id);
